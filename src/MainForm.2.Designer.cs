@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+namespace NordeTia
+{
+    public partial class MainForm : Form
+    {
+    }
+}
