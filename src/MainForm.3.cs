@@ -113,9 +113,9 @@ namespace NordeTia
                     lblWarning.ForeColor = Color.Red;
                     lblWarning.Visible = true;
 
-                    // UpdateButtonStates runs before the force-mode captions and the enabled
+                    // UpdateStatus runs before the force-mode captions and the enabled
                     // Enable button are set, so those values win over whatever it assigns.
-                    UpdateButtonStates();
+                    UpdateStatus();
 
                     btnDisable.Text = "Force Disable";
                     btnEnable.Text = "Force Enable";
@@ -167,7 +167,7 @@ namespace NordeTia
                 LogMessage("Expert Mode deactivated", Color.Blue);
                 // This runs after the mode flag and captions are reset, so the button states
                 // follow the normal mode.
-                UpdateButtonStates();
+                UpdateStatus();
             }
         }
 
@@ -238,7 +238,7 @@ namespace NordeTia
 
                 // The backup is written before any start mode changes, so the prior settings can
                 // be recovered. If the backup throws, the catch skips every change.
-                await CreateBackup(servicesToDisable);
+                SaveCurrentStates(servicesToDisable);
                 int errorCount = 0;
 
                 // Each service is attempted even when an earlier one fails. Failures are only

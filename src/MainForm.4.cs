@@ -8,6 +8,7 @@ using System.Management;
 using System.ServiceProcess;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Microsoft.Win32;
 
 namespace NordeTia {
     public partial class MainForm : Form {
@@ -15,7 +16,7 @@ namespace NordeTia {
         /// Expert mode only rewrites startup settings and never starts a service; normal mode
         /// applies each row of a backup file, asking for one when the default file is absent.
         /// </summary>
-        private async Task EnableAllServices() {
+        private async Task EnableServices() {
             if (CheckTaskConflict("Enable Services")) return;
 
             // A running task is cancelled first so StartTask can claim the slot; CheckTaskConflict
@@ -175,10 +176,61 @@ namespace NordeTia {
         }
 
         /// <summary>
+        /// Reads what SaveCurrentStates writes: a header, then Name,StartMode,DelayedAutoStart rows.
+        /// Blank lines are skipped, and so is a row that does not parse, after it is logged.
+        /// </summary>
+        private async Task<List<ServiceInfo>> ReadBackup(string path) {
+            var rows = new List<ServiceInfo>();
+            string[] lines = await Task.Run(() => File.ReadAllLines(path));
+            foreach (string line in lines.Skip(1).Where(l => !string.IsNullOrWhiteSpace(l))) {
+                string[] fields = line.Split(',');
+                bool delayed;
+                if (fields.Length != 3 || fields[0].Trim() == "" || !bool.TryParse(fields[2].Trim(), out delayed)) {
+                    LogMessage(string.Format("Skipping unreadable backup row: {0}", line), Color.Orange);
+                    continue;
+                }
+                rows.Add(new ServiceInfo { Name = fields[0].Trim(), StartMode = fields[1].Trim(), DelayedAutoStart = delayed });
+            }
+            return rows;
+        }
+
+        /// <summary>
+        /// Sets the start mode, and for Auto also the DelayedAutoStart flag; other modes keep the
+        /// flag, so a disabled service still shows it to GetOriginalDelayedAutoStart. Logs and
+        /// returns false on any failure.
+        /// </summary>
+        private async Task<bool> SetServiceStartMode(string serviceName, string startMode, bool delayedAutoStart) {
+            try {
+                string result = await Task.Run(() => SetServiceStartMode(serviceName, startMode));
+                if (result != "Success") {
+                    LogMessage(string.Format("Could not set {0} to {1}: {2}", serviceName, startMode, result), Color.Red);
+                    return false;
+                }
+                if (startMode == "Auto") {
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(string.Format("SYSTEM\\CurrentControlSet\\Services\\{0}", serviceName), true)) {
+                        key.SetValue("DelayedAutoStart", delayedAutoStart ? 1 : 0, RegistryValueKind.DWord);
+                    }
+                }
+                return true;
+            }
+            catch (Exception ex) {
+                LogMessage(string.Format("Error setting {0} to {1}: {2}", serviceName, startMode, ex.Message), Color.Red);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// "Auto" for a disabled service, which sc refuses to start; null leaves the mode as it is.
+        /// </summary>
+        private string GetServiceDesiredStartType(string serviceName) {
+            return GetServiceByName(serviceName)?.StartMode == "Disabled" ? "Auto" : null;
+        }
+
+        /// <summary>
         /// At most 3 attempts, each allowing up to 10 s for sc.exe plus 30 s for the Running state,
         /// with 1 s between attempts: 3 × 40 s + 2 × 1 s = 122 s worst case before the WMI step.
         /// </summary>
-        private async Task<bool> StartServiceWithRetry(string serviceName) {
+        private async Task<bool> ForceStartService(string serviceName) {
             for (int attempt = 1; attempt <= 3; attempt++) {
                 // Check cancellation
                 if (cancellationTokenSource != null && cancellationTokenSource.Token.IsCancellationRequested) {
@@ -197,7 +249,7 @@ namespace NordeTia {
                     }
 
                     // Check current state
-                    if (!await CheckServiceStartCondition(serviceName)) {
+                    if (!await PrepareServiceForStartAsync(serviceName)) {
                         // A false condition ends the retries and reports success, so any service
                         // the check rejects counts as started and the caller will not see a
                         // failure.
@@ -211,7 +263,7 @@ namespace NordeTia {
                     if (!string.IsNullOrEmpty(startType)) {
                         // The start type is set before sc start, because sc refuses to start a
                         // disabled service.
-                        await SetServiceStartType(serviceName, startType);
+                        await SetServiceStartMode(serviceName, startType, GetOriginalDelayedAutoStart(serviceName));
                     }
 
                     // Use sc start

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Threading;
 using System.ServiceProcess;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -18,7 +19,7 @@ namespace NordeTia
         /// on cancellation or when all attempts fail. Exceptions inside an attempt are logged and
         /// the next attempt follows.
         /// </summary>
-        private async Task<bool> ShutDownServiceAsync(string serviceName)
+        private async Task<bool> ForceStopService(string serviceName)
         {
         for (int attempt = 1; attempt <= 3; attempt++)
         {
@@ -41,7 +42,7 @@ namespace NordeTia
                     await StopDependentServices(serviceName);
 
                 // Check if all dependent services are fully stopped
-                if (!await CheckServiceStopCondition(serviceName))
+                if (!await EnsureServiceStoppedAsync(serviceName))
                     return true;
 
                 // Try to stop the service directly with a timeout
@@ -234,7 +235,7 @@ namespace NordeTia
         /// Requests cancellation and polls every 100 ms for up to 10 seconds. If the task still has
         /// not ended, EndTask is called. Returns true on every path.
         /// </summary>
-        private async Task<bool> CancelCurrentTaskAsync()
+        private async Task<bool> CancelCurrentTask()
         {
         if (isTaskRunning && cancellationTokenSource != null)
         {
@@ -270,6 +271,50 @@ namespace NordeTia
                 this.Text = "NordeTia - Experion Service Manager v2.8.8";
             }
         }
+        return true;
+        }
+
+        /// <summary>
+        /// Takes the cancellable task slot, refusing while another task holds its token. A long
+        /// operation holds no token, so a task started inside one goes straight on.
+        /// </summary>
+        private bool StartTask(string taskName)
+        {
+        if (cancellationTokenSource != null)
+        {
+            return false;
+        }
+        cancellationTokenSource = new CancellationTokenSource();
+        isTaskRunning = true;
+        currentTask = taskName;
+        return true;
+        }
+
+        private void EndTask()
+        {
+        cancellationTokenSource?.Dispose();
+        cancellationTokenSource = null;
+        isTaskRunning = false;
+        currentTask = "";
+        }
+
+        /// <summary>
+        /// Returns true when taskName must not start: another task holds the slot and the user
+        /// chose to keep it. No is the default button.
+        /// </summary>
+        private bool CheckTaskConflict(string taskName)
+        {
+        if (cancellationTokenSource == null)
+        {
+            return false;
+        }
+        var result = MessageBox.Show($"Task '{currentTask}' is currently in progress.\n\nDo you want to cancel it and start '{taskName}'?",
+            "Task In Progress", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
+        if (result == DialogResult.Yes)
+        {
+            return false;
+        }
+        LogMessage($"{taskName} not started - '{currentTask}' is still running", Color.Orange);
         return true;
         }
 

@@ -132,6 +132,54 @@ namespace NordeTia
         }
 
         /// <summary>
+        /// The Experion service whose name or display name is serviceName, or null.
+        /// </summary>
+        private ServiceInfo GetServiceByName(string serviceName)
+        {
+            return GetExperionServices().FirstOrDefault(s =>
+                string.Equals(s.Name, serviceName, StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(s.DisplayName, serviceName, StringComparison.OrdinalIgnoreCase));
+        }
+
+        private List<SSServiceDefinition> GetStopETServices() => GetGroupDefinitions("ET", true);
+        private List<SSServiceDefinition> GetStopHSCServices() => GetGroupDefinitions("HSC", true);
+        private List<SSServiceDefinition> GetStopSQLServices() => GetGroupDefinitions("SQL", true);
+        private List<SSServiceDefinition> GetStartETServices() => GetGroupDefinitions("ET", false);
+        private List<SSServiceDefinition> GetStartHSCServices() => GetGroupDefinitions("HSC", false);
+        private List<SSServiceDefinition> GetStartSQLServices() => GetGroupDefinitions("SQL", false);
+        private List<SSServiceDefinition> GetCCServices() => GetGroupDefinitions("CC", true);
+        private List<SSServiceDefinition> GetOtherServices() => GetGroupDefinitions("Other", true);
+
+        /// <summary>
+        /// The group's Experion services, deployment agent left out, in stop or start order.
+        /// </summary>
+        private List<SSServiceDefinition> GetGroupDefinitions(string groupName, bool stopOrder)
+        {
+            var services = GetExperionServices().Where(s =>
+                !s.DisplayName.ToLower().Contains("deployment agent") &&
+                GetServiceGroup(s.Name, s.DisplayName) == groupName);
+            services = stopOrder
+                ? services.OrderByDescending(s => GetStopPriority(s.DisplayName))
+                : services.OrderBy(s => GetStartPriority(s.DisplayName));
+            return services.Select(s => new SSServiceDefinition { ServiceName = s.Name, DefaultState = s.StartMode, IsOptional = false }).ToList();
+        }
+
+        /// <summary>
+        /// Kills the process of each running Experion service (agent left out) whose name holds
+        /// filter; "" takes them all.
+        /// </summary>
+        private async Task TerminateRelatedProcesses(string filter)
+        {
+            foreach (var service in GetExperionServices().Where(s =>
+                s.State == "Running" &&
+                !s.DisplayName.ToLower().Contains("deployment agent") &&
+                s.Name.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0))
+            {
+                await KillServiceProcess(service.Name);
+            }
+        }
+
+        /// <summary>
         /// Groups stop in the order ET, HSC, SQL, CC, Other; StartSSServicesSequence brings them
         /// back in exactly the reverse order.
         /// </summary>

@@ -122,7 +122,7 @@ namespace NordeTia
                         string depServiceName = service["Name"].ToString();
 
                         // Check if this service depends on our target service
-                        if (IsServiceDependent(depServiceName, serviceName))
+                        if ((await GetServiceDependencies(depServiceName)).Contains(serviceName))
                         {
                             LogMessage($"Stopping dependent service: {depServiceName}", Color.Orange);
                             // Each dependent is stopped in turn and awaited, and its result is not
@@ -145,7 +145,7 @@ namespace NordeTia
             {
                 // Prerequisites are started in the order returned, each awaited before the next is
                 // checked.
-                List<string> prerequisites = GetServicePrerequisites(serviceName);
+                List<string> prerequisites = await GetServiceDependencies(serviceName);
                 foreach (string prereq in prerequisites)
                 {
                     // A separate controller per prerequisite is disposed after its status check.
@@ -198,7 +198,7 @@ namespace NordeTia
         }
 
         // Helper method to force service state using WMI
-        private async Task<bool> ForceServiceState(string serviceName, string targetState)
+        private async Task<bool> ForceServiceStateUpdate(string serviceName, string targetState)
         {
             try
             {

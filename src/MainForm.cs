@@ -92,6 +92,16 @@ namespace NordeTia
             Application.DoEvents();
         }
 
+        private void LogMessage(string message)
+        {
+            LogMessage(message, Color.Black);
+        }
+
+        private void ShowMessage(string title, string message, MessageBoxIcon icon)
+        {
+            MessageBox.Show(message, title, MessageBoxButtons.OK, icon);
+        }
+
         /// <summary>
         /// Matches by display name only, so any service whose display name contains "Experion" is
         /// included. On a WMI failure this logs the error and returns an empty list, which callers
@@ -1141,6 +1151,132 @@ namespace NordeTia
             
             // Update status to reflect the new button states
             UpdateStatus();
+        }
+
+        /// <summary>
+        /// Locks the action buttons for the length of one handler. isTaskRunning keeps the timer's
+        /// UpdateStatus from unlocking Disable and Enable until EndLongOperation.
+        /// </summary>
+        private void StartLongOperation(string operationName)
+        {
+            isTaskRunning = true;
+            currentTask = operationName;
+            btnDisable.Enabled = false;
+            btnEnable.Enabled = false;
+            btnForceStop.Enabled = false;
+            btnForceStart.Enabled = false;
+            btnForceStopDropdown.Enabled = false;
+            btnForceStartDropdown.Enabled = false;
+            this.Cursor = Cursors.WaitCursor;
+            this.Text = $"NordeTia - Experion Service Manager v2.8.8 - {operationName}...";
+        }
+
+        private void UpdateCurrentTask(string description)
+        {
+            currentTask = description;
+            this.Text = $"NordeTia - Experion Service Manager v2.8.8 - {description}...";
+        }
+
+        /// <summary>
+        /// Disable and Enable get their states from the UpdateStatus that every caller runs next.
+        /// </summary>
+        private void EndLongOperation()
+        {
+            isTaskRunning = false;
+            currentTask = "";
+            btnForceStop.Enabled = true;
+            btnForceStart.Enabled = true;
+            btnForceStopDropdown.Enabled = true;
+            btnForceStartDropdown.Enabled = true;
+            this.Cursor = Cursors.Default;
+            this.Text = "NordeTia - Experion Service Manager v2.8.8" + (expertModeActive ? " [EXPERT MODE]" : "");
+        }
+
+        /// <summary>
+        /// Overwrites last_backup.csv with one row a service: name, start mode, delayed flag. An I/O
+        /// error reaches the caller, which then changes nothing.
+        /// </summary>
+        private void SaveCurrentStates(List<ServiceInfo> services)
+        {
+            var lines = new List<string> { "Name,StartMode,DelayedAutoStart" };
+            lines.AddRange(services.Select(s => $"{s.Name},{s.StartMode},{s.DelayedAutoStart}"));
+            File.WriteAllLines(backupFile, lines);
+            LogMessage($"Saved {services.Count} service states to {backupFile}", Color.DarkBlue);
+        }
+
+        /// <summary>
+        /// Returns "Success" or what went wrong. WMI takes "Automatic" where the program says "Auto".
+        /// </summary>
+        private string SetServiceStartMode(string serviceName, string startMode)
+        {
+            string query = $"SELECT * FROM Win32_Service WHERE Name = '{EscapeWqlString(serviceName)}'";
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
+            {
+                foreach (ManagementObject service in searcher.Get())
+                {
+                    uint code = Convert.ToUInt32(service.InvokeMethod("ChangeStartMode", new object[] { startMode == "Auto" ? "Automatic" : startMode }));
+                    return code == 0 ? "Success" : $"ChangeStartMode failed with code {code}";
+                }
+            }
+            return "Service not found";
+        }
+
+        private Task StopServiceWithTimeout(string serviceName, int timeoutSeconds)
+        {
+            return Task.Run(() =>
+            {
+                using (ServiceController sc = new ServiceController(serviceName))
+                {
+                    if (sc.Status == ServiceControllerStatus.Stopped) return;
+                    if (sc.Status != ServiceControllerStatus.StopPending) sc.Stop();
+                    sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(timeoutSeconds));
+                }
+            });
+        }
+
+        private Task StartServiceWithTimeout(string serviceName, int timeoutSeconds)
+        {
+            return Task.Run(() =>
+            {
+                using (ServiceController sc = new ServiceController(serviceName))
+                {
+                    if (sc.Status == ServiceControllerStatus.Running) return;
+                    if (sc.Status != ServiceControllerStatus.StartPending) sc.Start();
+                    sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(timeoutSeconds));
+                }
+            });
+        }
+
+        /// <summary>
+        /// Higher stops first: HSCSupervisor and IOP services before the rest, SQL services last.
+        /// </summary>
+        private int GetStopPriority(string displayName)
+        {
+            string name = displayName.ToLower();
+            if (name.Contains("hscsupervisor") || name.Contains("iop")) return 2;
+            if (name.Contains("sql")) return 0;
+            return 1;
+        }
+
+        /// <summary>
+        /// Lower starts first: the stop rank read upward, so SQL services start first and
+        /// HSCSupervisor and IOP services last.
+        /// </summary>
+        private int GetStartPriority(string displayName)
+        {
+            return GetStopPriority(displayName);
+        }
+
+        private string GetServiceGroup(string serviceName, string displayName)
+        {
+            if (serviceName.IndexOf("SQL", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                displayName.IndexOf("SQL", StringComparison.OrdinalIgnoreCase) >= 0)
+                return "SQL";
+            foreach (string prefix in new[] { "HSC", "CC", "ET" })
+            {
+                if (serviceName.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) return prefix;
+            }
+            return "Other";
         }
     }
 }
