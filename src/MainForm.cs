@@ -1174,7 +1174,7 @@ namespace NordeTia
         private void UpdateCurrentTask(string description)
         {
             currentTask = description;
-            this.Text = $"NordeTia - Experion Service Manager v2.8.8 - {description}...";
+            if (isTaskRunning) this.Text = $"NordeTia - Experion Service Manager v2.8.8 - {description}...";
         }
 
         /// <summary>

@@ -351,10 +351,12 @@ namespace NordeTia.Tests
                 station.Service("etdatasvc", "Experion PKS ET Data Service", Auto);
                 station.Service("etalarm", "Experion PKS ET Alarm", Manual);
                 station.Open();
+                TurnOnExpertMode(station);
 
                 station.Answer("Yes");
                 station.Call("StopServiceGroupOnly", "HSC");
                 Assert.False(station.Running("hscsupervisor"));
+                Assert.Equal("NordeTia - Experion Service Manager v2.8.8 [EXPERT MODE]", station.Form.Text);
                 Assert.True(station.Running("sqlexperion"));
 
                 station.Answer("No");
@@ -371,7 +373,7 @@ namespace NordeTia.Tests
 
                 station.Call("StartServiceGroupOnly", "SQL");
                 Assert.Contains("No automatic SQL services to start", station.Log);
-                Assert.Equal(new[] { "Confirm Stop HSC Services", "Confirm Stop SQL Services", "Confirm Start ET Services" }, station.Dialogs);
+                Assert.Equal(new[] { "Expert Mode Simplified", "Confirm Stop HSC Services", "Confirm Stop SQL Services", "Confirm Start ET Services" }, station.Dialogs);
             }
         }
 
