@@ -391,10 +391,10 @@ namespace NordeTia
             var currentDisabledCount = services.Where(s => !s.DisplayName.ToLower().Contains("deployment agent") && s.StartMode == "Disabled").Count();
             var totalExperionServices = services.Where(s => !s.DisplayName.ToLower().Contains("deployment agent")).Count();
             
-            // Example: 10 non-agent services with 10 disabled means no backup is saved, so the
-            // earlier backup of enabled start modes is kept. With 9 of 10 disabled, the file is
-            // overwritten with that mostly disabled state.
-            bool shouldSaveBackup = currentDisabledCount < totalExperionServices; // Don't backup if already mostly disabled
+            // Example: 10 non-agent services with 5 or more disabled means no backup is saved, so
+            // the earlier backup of enabled start modes is kept when a second run finds protected
+            // or running services still enabled. With 4 of 10 disabled, the file is overwritten.
+            bool shouldSaveBackup = currentDisabledCount * 2 < totalExperionServices; // Don't backup if already mostly disabled
             
             try
             {

@@ -189,6 +189,9 @@ namespace NordeTia.Tests
                 station.Open();
                 station.Answer("OK");
                 station.Click("btnDisable", "Summary:");
+                // A second run, with the protected service still Auto, keeps the first backup.
+                station.Answer("OK");
+                station.Click("btnDisable", "preserving existing backup");
                 // The delayed flags changed since the backup; the restore puts them back.
                 station.Service("hscscheduler", "Experion PKS HSC Scheduler", Disabled, delayed: 0);
                 station.Service("etdatasvc", "Experion PKS ET Data Service", Disabled, delayed: 1);
@@ -196,7 +199,7 @@ namespace NordeTia.Tests
                 station.Answer("OK");
                 station.Click("btnEnable", "All services restored from");
 
-                Assert.Equal(new[] { "Disable Complete", "Services Enabled" }, station.Dialogs);
+                Assert.Equal(new[] { "Disable Complete", "Disable Complete", "Services Enabled" }, station.Dialogs);
                 Assert.Equal(Auto, station.Start("etdatasvc"));
                 Assert.Equal(0, station.Value("etdatasvc", "DelayedAutoStart"));
                 Assert.Equal(Auto, station.Start("hscscheduler"));
