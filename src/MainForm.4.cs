@@ -278,13 +278,13 @@ namespace NordeTia {
 
                     var scProcess = Process.Start(scStartInfo);
                     using (scProcess) {
-                        // WaitForExit returns after 10 seconds even if sc.exe has not finished, so
-                        // the exit code is read from a process that may still be running.
-                        scProcess.WaitForExit(10000); // Wait up to 10 seconds for start to initiate
+                        // WaitForExit returns false after 10 seconds if sc.exe has not finished; the
+                        // exit code is then not read and the attempt counts as not started.
+                        bool exited = scProcess.WaitForExit(10000); // Wait up to 10 seconds for start to initiate
                         // sc.exe exit code 1056 is the Win32 "service already running" code, so a
                         // service that is already up still goes on to the Running-state wait
                         // instead of being retried.
-                        if (scProcess.ExitCode == 0 || scProcess.ExitCode == 1056) // Success or already running
+                        if (exited && (scProcess.ExitCode == 0 || scProcess.ExitCode == 1056)) // Success or already running
                         {
                             // Wait up to 30 seconds for service to fully reach Running state
                             bool started = await WaitForServiceState(serviceName, ServiceControllerStatus.Running, 30000);

@@ -60,8 +60,8 @@ namespace NordeTia
                 // has stopped, so its state is then polled for up to 10 seconds.
                 using (var p = Process.Start(process))
                 {
-                    p.WaitForExit(5000); // 5 second timeout
-                    if (p.ExitCode == 0)
+                    // An sc.exe that has not exited after 5 seconds goes on to process termination.
+                    if (p.WaitForExit(5000) && p.ExitCode == 0) // 5 second timeout
                     {
                         // Wait for service to actually stop
                         if (await WaitForServiceState(serviceName, ServiceControllerStatus.Stopped, 10000))

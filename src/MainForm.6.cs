@@ -66,6 +66,10 @@ namespace NordeTia
                     {
                         LogMessage($"Failed to kill process {processName}: {killEx.Message}", Color.Red);
                     }
+                    finally
+                    {
+                        process.Dispose();
+                    }
                 }
                 
                 // True means processes were found and a kill was attempted, not that each one

@@ -116,8 +116,10 @@ namespace NordeTia
                 // anywhere in the display name.
                 string query = "SELECT * FROM Win32_Service WHERE DisplayName LIKE '%Experion%'";
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
+                using (ManagementObjectCollection results = searcher.Get())
                 {
-                    foreach (ManagementObject obj in searcher.Get())
+                    foreach (ManagementObject obj in results)
+                    using (obj)
                     {
                         // Each missing WMI property becomes an empty string, never null. The
                         // string comparisons further down rely on this.
@@ -958,8 +960,10 @@ namespace NordeTia
             // that arrives just as the mode is switched off.
             if (!expertModeActive) return;
 
-            // A new menu is built on every click and is never disposed.
+            // A new menu is built on every click and disposed once it has closed; the dispose is
+            // posted, so the chosen item's click starts first.
             var menu = new ContextMenuStrip();
+            menu.Closed += (s, args) => BeginInvoke((Action)menu.Dispose);
             // The handler is called directly, so the "All" item goes through the same
             // isTaskRunning check and confirmation as the main button.
             menu.Items.Add("Stop All Service Groups", null, (s, args) => BtnForceStop_Click(s, args));
@@ -978,6 +982,7 @@ namespace NordeTia
             if (!expertModeActive) return;
 
             var menu = new ContextMenuStrip();
+            menu.Closed += (s, args) => BeginInvoke((Action)menu.Dispose);
             menu.Items.Add("Start All Service Groups", null, (s, args) => BtnForceStart_Click(s, args));
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Start ET Services Only", null, async (s, args) => await StartServiceGroupOnly("ET"));
@@ -990,9 +995,9 @@ namespace NordeTia
         }
 
         /// <summary>
-        /// Unlike the full force stop, this neither sets nor checks isTaskRunning, does not
-        /// re-check live status before stopping, and stops services in WMI order without a priority
-        /// sort.
+        /// Unlike the full force stop, this only sets isTaskRunning (StartLongOperation locks the
+        /// other buttons) without checking it, does not re-check live status before stopping, and
+        /// stops services in WMI order without a priority sort.
         /// </summary>
         private async Task StopServiceGroupOnly(string groupName)
         {
@@ -1018,6 +1023,7 @@ namespace NordeTia
 
             if (result != DialogResult.Yes) return;
 
+            StartLongOperation($"Stop {groupName} Services");
             LogMessage($"Stopping {groupServices.Count} {groupName} services...");
 
             foreach (var service in groupServices)
@@ -1040,10 +1046,12 @@ namespace NordeTia
             }
 
             LogMessage($"{groupName} service stop completed", Color.Blue);
+            EndLongOperation();
+            UpdateStatus();
         }
 
         /// <summary>
-        /// Like the group stop, this bypasses the isTaskRunning guard. It does sort by start
+        /// Like the group stop, this sets isTaskRunning without checking it. It does sort by start
         /// priority, just as the full force start does.
         /// </summary>
         private async Task StartServiceGroupOnly(string groupName)
@@ -1069,6 +1077,7 @@ namespace NordeTia
 
             if (result != DialogResult.Yes) return;
 
+            StartLongOperation($"Start {groupName} Services");
             LogMessage($"Starting {groupServices.Count} {groupName} services...");
             groupServices = groupServices.OrderBy(s => GetStartPriority(s.DisplayName)).ToList();
 
@@ -1092,6 +1101,8 @@ namespace NordeTia
             }
 
             LogMessage($"{groupName} service start completed", Color.Blue);
+            EndLongOperation();
+            UpdateStatus();
         }
 
         private void BtnExpertMode_Click(object sender, EventArgs e)

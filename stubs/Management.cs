@@ -25,7 +25,7 @@ namespace System.Management
             this.queryString = queryString;
         }
 
-        public List<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
             Match query = Query.Match(queryString);
             if (!query.Success || !query.Groups["class"].Value.Equals("Win32_Service", StringComparison.OrdinalIgnoreCase))
@@ -50,7 +50,7 @@ namespace System.Management
                 at = condition.Index + condition.Length;
             }
 
-            var found = new List<ManagementObject>();
+            var found = new ManagementObjectCollection();
             foreach (string name in ServiceTable.Names())
             {
                 Dictionary<string, object> row = ServiceTable.Properties(name);
@@ -86,7 +86,13 @@ namespace System.Management
         }
     }
 
-    public class ManagementObject
+    /// <summary>Holds no handles here, so Dispose has nothing to release.</summary>
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        public void Dispose() { }
+    }
+
+    public class ManagementObject : IDisposable
     {
         private readonly string serviceName;
         private readonly Dictionary<string, object> properties;
@@ -111,5 +117,7 @@ namespace System.Management
                 default: throw new InvalidOperationException("Invalid method: " + methodName);
             }
         }
+
+        public void Dispose() { }
     }
 }
