@@ -1,8 +1,0 @@
-using System.Windows.Forms;
-
-namespace NordeTia
-{
-    public partial class MainForm : Form
-    {
-    }
-}
