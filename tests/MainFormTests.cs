@@ -13,7 +13,6 @@ namespace NordeTia.Tests
         private static void AddAgent(Station station, bool running = true) =>
             station.Service(Agent, "Experion PKS Deployment Agent", Auto, running);
 
-        // J1
         [Fact]
         public void Start_ShowsStatusOfServiceTable()
         {
@@ -35,7 +34,6 @@ namespace NordeTia.Tests
             }
         }
 
-        // J2
         [Fact]
         public void Refresh_RereadsServiceTable()
         {
@@ -91,7 +89,6 @@ namespace NordeTia.Tests
             AddAgent(station);
         }
 
-        // J3
         [Fact]
         public void Disable_SavesBackupThenDisablesAllButProtectedAndAgent()
         {
@@ -179,7 +176,6 @@ namespace NordeTia.Tests
             }
         }
 
-        // J4
         [Fact]
         public void Enable_RestoresTheBackupThatDisableSaved()
         {
@@ -265,7 +261,6 @@ namespace NordeTia.Tests
             }
         }
 
-        // J5
         [Fact]
         public void ExpertMode_ShowsForceOperationsAndTurnsOffAgain()
         {
@@ -291,7 +286,6 @@ namespace NordeTia.Tests
             }
         }
 
-        // J6
         [Fact]
         public void ForceStop_StopsRunningServicesInStopOrder()
         {
@@ -319,7 +313,6 @@ namespace NordeTia.Tests
             }
         }
 
-        // J7
         [Fact]
         public void ForceStart_StartsAutoServicesInStartOrder()
         {
@@ -343,7 +336,7 @@ namespace NordeTia.Tests
             }
         }
 
-        // J6 and J7 from the dropdowns: one group only, after its own box.
+        // Force stop and start from the dropdowns: one group only, after its own box.
         [Fact]
         public void GroupStopAndStart_ActOnOneGroupOnly()
         {
@@ -396,7 +389,6 @@ namespace NordeTia.Tests
             }
         }
 
-        // J8
         [Fact]
         public void ControlPanel_StartsWhenPresentAndWarnsWhenAbsent()
         {
@@ -422,7 +414,6 @@ namespace NordeTia.Tests
             }
         }
 
-        // J9
         [Fact]
         public void WindowsServices_RunsTheValidationScriptAndRereadsStatus()
         {
