@@ -249,7 +249,7 @@ namespace NordeTia {
                     }
 
                     // Check current state
-                    if (!await PrepareServiceForStartAsync(serviceName)) {
+                    if (!await CheckServiceStartCondition(serviceName)) {
                         // A false condition ends the retries and reports success, so any service
                         // the check rejects counts as started and the caller will not see a
                         // failure.

@@ -41,12 +41,12 @@ namespace NordeTia
                 if (attempt == 1)
                     await StopDependentServices(serviceName);
 
-                // Check if all dependent services are fully stopped
-                if (!await EnsureServiceStoppedAsync(serviceName))
+                // Check current state
+                if (!await CheckServiceStopCondition(serviceName))
                     return true;
 
                 // Try to stop the service directly with a timeout
-                var process = new ProcessStartInfo
+                var scStopInfo = new ProcessStartInfo
                 {
                     FileName = "sc.exe",
                     Arguments = $"stop \"{serviceName}\"",
@@ -58,7 +58,7 @@ namespace NordeTia
 
                 // sc.exe only sends the stop request. An exit code of 0 does not mean the service
                 // has stopped, so its state is then polled for up to 10 seconds.
-                using (var p = Process.Start(process))
+                using (var p = Process.Start(scStopInfo))
                 {
                     // An sc.exe that has not exited after 5 seconds goes on to process termination.
                     if (p.WaitForExit(5000) && p.ExitCode == 0) // 5 second timeout
@@ -76,7 +76,7 @@ namespace NordeTia
                 LogMessage($"Graceful stop failed for {serviceName}, attempting process termination", Color.Orange);
                 // Reached when sc.exe fails, times out or the service does not reach Stopped in
                 // time. Force-killing is then tried on every attempt.
-                var killed = await KillServiceProcessByName(serviceName);
+                var killed = await KillServiceProcessById(serviceName);
                 if (killed)
                 {
                     // Gives the service control manager a short moment to notice the process is
@@ -112,7 +112,7 @@ namespace NordeTia
         /// shared host process is ended as a whole, taking every service it holds with it. Returns
         /// false when the service is not found, has no process or the call throws.
         /// </summary>
-        private async Task<bool> KillServiceProcessByName(string serviceName)
+        private async Task<bool> KillServiceProcessById(string serviceName)
         {
         try
         {
@@ -198,7 +198,7 @@ namespace NordeTia
         /// </summary>
         private async Task<List<string>> GetServiceDependencies(string serviceName)
         {
-        var dependents = new List<string>();
+        var dependencies = new List<string>();
         try
         {
             using (var searcher = new ManagementObjectSearcher(
@@ -214,14 +214,14 @@ namespace NordeTia
                         var match = Regex.Match(antecedent, "Name=\"([^\"]+)\"");
                         if (match.Success)
                         {
-                            dependents.Add(match.Groups[1].Value);
+                            dependencies.Add(match.Groups[1].Value);
                         }
                     }
                 }
             }
         }
         catch { }
-        return dependents;
+        return dependencies;
         }
 
         private static string EscapeWqlString(string value)
@@ -322,7 +322,7 @@ namespace NordeTia
         /// Returns true when a start should be attempted and false when the service is already
         /// running or finished starting. Waits of up to three minutes block the calling thread.
         /// </summary>
-        private async Task<bool> PrepareServiceForStartAsync(string serviceName)
+        private async Task<bool> CheckServiceStartCondition(string serviceName)
         {
         try
         {
@@ -398,10 +398,10 @@ namespace NordeTia
         }
 
         /// <summary>
-        /// Mirror of PrepareServiceForStartAsync. Returns true when a stop should be attempted and
+        /// Mirror of CheckServiceStartCondition. Returns true when a stop should be attempted and
         /// false when the service is already stopped or finished stopping.
         /// </summary>
-        private async Task<bool> EnsureServiceStoppedAsync(string serviceName)
+        private async Task<bool> CheckServiceStopCondition(string serviceName)
         {
         try
         {

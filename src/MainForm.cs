@@ -454,7 +454,7 @@ namespace NordeTia
 
                 int disabled = 0;
                 int alreadyDisabled = 0;
-                int busy = 0;
+                int locked = 0;
                 int failed = 0;
 
                 // Uses the StartMode and State values captured in this list, not live values.
@@ -490,7 +490,7 @@ namespace NordeTia
                     if (isProtectedService)
                     {
                         LogMessage($"  Skipped {service.DisplayName}: protected service", Color.Gray);
-                        busy++;
+                        locked++;
                         continue;
                     }
 
@@ -520,7 +520,7 @@ namespace NordeTia
                     catch (System.Runtime.InteropServices.COMException comEx) when (comEx.Message.Contains("Access denied"))
                     {
                         LogMessage($"  Skipped {service.DisplayName}: protected system service", Color.Gray);
-                        busy++;
+                        locked++;
                     }
                     catch (Exception ex)
                     {
@@ -592,10 +592,10 @@ namespace NordeTia
                     LogMessage("✓ No disabled services are running - all good!", Color.Green);
                 }
 
-                LogMessage($"Summary: {disabled} disabled, {alreadyDisabled} already disabled, {busy} locked, {failed} failed, {stoppedCount} running stopped");
+                LogMessage($"Summary: {disabled} disabled, {alreadyDisabled} already disabled, {locked} locked, {failed} failed, {stoppedCount} running stopped");
                 // The message box is modal, so the final refresh below runs only after the user
                 // closes it.
-                ShowMessage("Disable Complete", $"Disabled: {disabled}\nAlready disabled: {alreadyDisabled}\nLocked: {busy}\nErrors: {failed}\nDisabled services now stopped: {stoppedCount}", 
+                ShowMessage("Disable Complete", $"Disabled: {disabled}\nAlready disabled: {alreadyDisabled}\nLocked: {locked}\nErrors: {failed}\nDisabled services now stopped: {stoppedCount}", 
                     failed > 0 ? MessageBoxIcon.Warning : MessageBoxIcon.Information);
                 
                 // Force status update after disable operations
