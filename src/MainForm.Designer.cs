@@ -110,7 +110,7 @@ namespace NordeTia
             btnExpertMode.Click += BtnExpertMode_Click;
             
             // Add tooltip for expert mode button
-            var toolTip = new System.Windows.Forms.ToolTip();
+            var toolTip = new ToolTip();
             toolTip.SetToolTip(btnExpertMode, "Expert Mode");
             
             // Force Stop buttons - visible in Expert Mode

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Management;
 using System.ServiceProcess;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -276,8 +275,7 @@ namespace NordeTia {
                         CreateNoWindow = true
                     };
 
-                    var scProcess = Process.Start(scStartInfo);
-                    using (scProcess) {
+                    using (var scProcess = Process.Start(scStartInfo)) {
                         // WaitForExit returns false after 10 seconds if sc.exe has not finished; the
                         // exit code is then not read and the attempt counts as not started.
                         bool exited = scProcess.WaitForExit(10000); // Wait up to 10 seconds for start to initiate

@@ -1,9 +1,6 @@
 using System;
 using System.Drawing;
 using System.Linq;
-using System.Management;
-using System.Runtime.InteropServices;
-using System.ServiceProcess;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 

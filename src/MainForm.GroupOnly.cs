@@ -1,9 +1,7 @@
 using System;
 using System.Drawing;
-using System.ServiceProcess;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Management;
 
 
 namespace NordeTia

@@ -2,17 +2,13 @@ using System;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using System.Threading;
 using System.Drawing;
 using System.ServiceProcess;
 using System.Management;
-using System.Security.Principal;
-using Microsoft.Win32;
-using Timer = System.Windows.Forms.Timer;
 
 namespace NordeTia
 {
-    public partial class MainForm : System.Windows.Forms.Form
+    public partial class MainForm : Form
     {
         private async Task<bool> StartServiceGroup(string groupName, List<SSServiceDefinition> services)
         {
@@ -202,11 +198,8 @@ namespace NordeTia
         {
             try
             {
-                // WQL string literals treat backslash as an escape, so backslashes are doubled
-                // before quotes are escaped; reversing the order would double the backslash added
-                // in front of each quote. A null name becomes an empty match and so returns false.
-                string safeName = (serviceName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
-                string query = $"SELECT * FROM Win32_Service WHERE Name = '{safeName}'";
+                // A null name becomes an empty match and so returns false.
+                string query = $"SELECT * FROM Win32_Service WHERE Name = '{EscapeWqlString(serviceName)}'";
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
                 {
                     foreach (ManagementObject service in searcher.Get())

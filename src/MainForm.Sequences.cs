@@ -1,12 +1,9 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using System.ServiceProcess;
-using System.Management;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.Versioning;
 using System.Diagnostics;
 using Microsoft.Win32;
 
